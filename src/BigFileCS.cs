@@ -77,6 +77,7 @@ namespace BigEditCS
                 // its memory is still valid.
                 Module1.BigFile_Destruct(big);
                 Module1.delete((void*)big);
+                this.m_big = null;
             }
         }
 
@@ -106,6 +107,7 @@ namespace BigEditCS
             sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(entryname);
             sbyte* ptr = Module1.BigFile_GetEntryByName(this.m_big, nativeName);
             uint num = Module1.BigFile_GetEntrySizeByName(this.m_big, nativeName);
+            Marshal.FreeHGlobal((IntPtr)nativeName);
             // Same two trailing zero bytes as GetEntry.
             byte[] array = new byte[(int)num + 2];
             Marshal.Copy((IntPtr)((void*)ptr), array, 0, (int)num);
