@@ -9,7 +9,7 @@ namespace BigEditCS
 
         public unsafe BigFileCS(string filename)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(filename);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(filename);
             // Storage for the native object is allocated first and then constructed in place; 232
             // bytes is the size this wrapper reserves for it.
             BigFile* native = (BigFile*)Module1.@new(232u);
@@ -35,7 +35,7 @@ namespace BigEditCS
                 // object is never destructed.
                 if (!constructed)
                 {
-                    Module1.delete((void*)native);
+                    Module1.delete(native);
                 }
             }
             this.m_big = big;
@@ -62,7 +62,7 @@ namespace BigEditCS
             {
                 if (!constructed)
                 {
-                    Module1.delete((void*)native);
+                    Module1.delete(native);
                 }
             }
             this.m_big = big;
@@ -76,7 +76,7 @@ namespace BigEditCS
                 // Destruct must run before delete so the object releases its own resources while
                 // its memory is still valid.
                 Module1.BigFile_Destruct(big);
-                Module1.delete((void*)big);
+                Module1.delete(big);
                 this.m_big = null;
             }
         }
@@ -97,20 +97,20 @@ namespace BigEditCS
             uint size = Module1.BigFile_GetEntrySize(this.m_big, entryid);
             // Two extra bytes past the entry data stay zero; for a size of 10 the array is 12
             // long, and indexes 10 and 11 hold 0.
-            byte[] array = new byte[(int)size + 2];
-            Marshal.Copy((IntPtr)((void*)data), array, 0, (int)size);
+            byte[] array = new byte[size + 2];
+            Marshal.Copy((IntPtr)data, array, 0, (int)size);
             return array;
         }
 
         public unsafe byte[] GetEntryByName(string entryname)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(entryname);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(entryname);
             sbyte* ptr = Module1.BigFile_GetEntryByName(this.m_big, nativeName);
             uint num = Module1.BigFile_GetEntrySizeByName(this.m_big, nativeName);
             Marshal.FreeHGlobal((IntPtr)nativeName);
             // Same two trailing zero bytes as GetEntry.
-            byte[] array = new byte[(int)num + 2];
-            Marshal.Copy((IntPtr)((void*)ptr), array, 0, (int)num);
+            byte[] array = new byte[num + 2];
+            Marshal.Copy((IntPtr)ptr, array, 0, (int)num);
             return array;
         }
 
@@ -121,7 +121,7 @@ namespace BigEditCS
 
         public unsafe uint GetEntrySizeByName(string entryname)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(entryname);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(entryname);
             return Module1.BigFile_GetEntrySizeByName(this.m_big, nativeName);
         }
 
@@ -142,7 +142,7 @@ namespace BigEditCS
 
         public unsafe uint GetEntryIndex(string entryname)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(entryname);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(entryname);
             return Module1.BigFile_GetEntryIndex(this.m_big, nativeName);
         }
 
@@ -158,14 +158,14 @@ namespace BigEditCS
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool RemoveEntryByName(string entryname)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(entryname);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(entryname);
             return Module1.BigFile_RemoveEntryByName(this.m_big, nativeName);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Write(string filename)
         {
-            sbyte* nativeName = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(filename);
+            sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(filename);
             return Module1.BigFile_Write(this.m_big, nativeName);
         }
 
