@@ -105,12 +105,12 @@ namespace BigEditCS
         public unsafe byte[] GetEntryByName(string entryname)
         {
             sbyte* nativeName = (sbyte*)Marshal.StringToHGlobalAnsi(entryname);
-            sbyte* ptr = Module1.BigFile_GetEntryByName(this.m_big, nativeName);
-            uint num = Module1.BigFile_GetEntrySizeByName(this.m_big, nativeName);
+            sbyte* data = Module1.BigFile_GetEntryByName(this.m_big, nativeName);
+            uint size = Module1.BigFile_GetEntrySizeByName(this.m_big, nativeName);
             Marshal.FreeHGlobal((IntPtr)nativeName);
             // Same two trailing zero bytes as GetEntry.
-            byte[] array = new byte[num + 2];
-            Marshal.Copy((IntPtr)ptr, array, 0, (int)num);
+            byte[] array = new byte[size + 2];
+            Marshal.Copy((IntPtr)data, array, 0, (int)size);
             return array;
         }
 
@@ -175,10 +175,10 @@ namespace BigEditCS
             return Module1.BigFile_Write(this.m_big);
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // Native memory is released only on an explicit Dispose call.
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseNative();
             }
